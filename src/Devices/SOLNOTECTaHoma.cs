@@ -397,7 +397,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Merges a device list into iCovers and raises notifications. New covers are collected for
         /// onAdd, and every known cover in the list goes to onUpdate whether or not it changed.
-        /// Known covers missing from the list are updated only when preprocessCommand(false)
+        /// Known covers missing from the list are updated only when Update(false)
         /// reports a change.
         /// </summary>
         private void setGateway(JArray devices)
@@ -426,19 +426,19 @@ namespace SOLNOTEC.Devices
                     if (lNode[av.ml(-159174061)] != null && !(lNode[av.ml(-159174061)] is JObject)) { continue; }
                     // If the cover was already known, it stays in iCovers but is absent from
                     // lPresent, so it goes through the missing-cover pass below.
-                    if (!lDevice.describe(lNode)) { if (onConsole != null) { onConsole(av.ml(-159174046) + lURL + av.ml(-159174017) + (string)lNode[av.ml(-159174138)] + av.ml(-159172533) + lDevice.UiClass + av.ml(-159174134)); } continue; }
+                    if (!lDevice.Update(lNode)) { if (onConsole != null) { onConsole(av.ml(-159174046) + lURL + av.ml(-159174017) + (string)lNode[av.ml(-159174138)] + av.ml(-159172533) + lDevice.UiClass + av.ml(-159174134)); } continue; }
                     lDevice.Address = iHost;
                     lDevice.SerialNumber = lURL;
                     // Availability defaults to on: only an explicit boolean false makes it off, so
                     // a missing field or a string such as "false" counts as on.
                     bool lOn = (lNode[av.ml(-159174089)] == null || (lNode[av.ml(-159174089)].Type != JTokenType.Boolean) || (bool)lNode[av.ml(-159174089)]);
-                    lDevice.setState(lNode[av.ml(-159173177)] as JArray, lOn);
+                    lDevice.Update(lNode[av.ml(-159173177)] as JArray, lOn);
                     lPresent.Add(lURL);
                     lock (iCovers) { iCovers[lURL] = lDevice; }
                     (lFresh ? lNow : lChanged).Add(lDevice);
                 }
             }
-            foreach (TaHomaCover x in Covers) { if (!lPresent.Contains(x.DeviceURL) && x.preprocessCommand(false)) { lChanged.Add(x); } }
+            foreach (TaHomaCover x in Covers) { if (!lPresent.Contains(x.DeviceURL) && x.Update(false)) { lChanged.Add(x); } }
             // The group fires on the first merge after Link even with no new covers, and later
             // only when covers were added. Example: a first merge with three covers gives onBegin,
             // three onAdd and onEnd; a later merge with no new cover gives only onUpdate calls.
@@ -469,10 +469,10 @@ namespace SOLNOTEC.Devices
             // Distinct because one cover may have several pending executions; each affected cover
             // is expired as failed once.
             lock (iPend) { lTimed = iPend.Values.Distinct().ToList(); iPend.Clear(); }
-            foreach (TaHomaCover x in lTimed) { x.Expire(true); }
-            // Covers whose expiry changed them are updated even when preprocessCommand(false)
+            foreach (TaHomaCover x in lTimed) { x.OnMoveResponse(true); }
+            // Covers whose expiry changed them are updated even when Update(false)
             // reports nothing.
-            foreach (TaHomaCover x in Covers) { if (x.preprocessCommand(false) || lTimed.Contains(x)) { onUpdate?.Invoke(x); } }
+            foreach (TaHomaCover x in Covers) { if (x.Update(false) || lTimed.Contains(x)) { onUpdate?.Invoke(x); } }
             scheduleRetry();
         }
 
@@ -554,7 +554,7 @@ namespace SOLNOTEC.Devices
 
         /// <summary>
         /// Returns true only for the three kinds that need the whole device list read again. State
-        /// events update the cover, two kinds go to preprocessCommand, and execution-state events
+        /// events update the cover, two kinds go to Update(bool), and execution-state events
         /// settle a pending command; unknown kinds and errors return false.
         /// </summary>
         private bool effect(JObject evt)
@@ -572,13 +572,13 @@ namespace SOLNOTEC.Devices
                 if (lKind == av.ml(-159173389))
                 {
                     TaHomaCover lCover = findCover(lURL);
-                    if (lCover != null) { if (lCover.setState((evt[av.ml(-159173571)] as JArray), null)) { onUpdate?.Invoke(lCover); } }
+                    if (lCover != null) { if (lCover.Update((evt[av.ml(-159173571)] as JArray), null)) { onUpdate?.Invoke(lCover); } }
                     return false;
                 }
                 if (lKind == av.ml(-159173487) || lKind == av.ml(-159173462))
                 {
                     TaHomaCover lArea = findCover(lURL);
-                    if (lArea != null && lArea.preprocessCommand(lKind == av.ml(-159173487))) { onUpdate?.Invoke(lArea); }
+                    if (lArea != null && lArea.Update(lKind == av.ml(-159173487))) { onUpdate?.Invoke(lArea); }
                     return false;
                 }
                 if (lKind == av.ml(-159173559))
@@ -594,7 +594,7 @@ namespace SOLNOTEC.Devices
                     // only once.
                     lock (iPend) { if (!iPend.TryGetValue(lExec, out lLive)) { return false; } iPend.Remove(lExec); }
                     if (lState == av.ml(-159172625)) { onError?.Invoke(av.ml(-159172735) + lLive.Name + av.ml(-159172704) + ((string)evt[av.ml(-159172693)] ?? av.ml(-159172795))); }
-                    if (lLive.Expire(lState == av.ml(-159172625))) { onUpdate?.Invoke(lLive); }
+                    if (lLive.OnMoveResponse(lState == av.ml(-159172625))) { onUpdate?.Invoke(lLive); }
                     return false;
                 }
             }
@@ -672,13 +672,13 @@ namespace SOLNOTEC.Devices
                 {
                     lId = string.IsNullOrWhiteSpace(lLine) ? null : (string)((JToken.Parse(lLine) as JObject)?[av.ml(-159172622)]);
                     if (!string.IsNullOrEmpty(lId)) { lock (iPend) { iPend[lId] = cover; } } // play it safe: Don't worry for overwriting
-                    if (instantly) { cover.setPosition(position); } // don't wait the next fetch
+                    if (instantly) { cover.OnMoveCommand(position); } // don't wait the next fetch
                 }
             }
             if (!logged) { onError?.Invoke(av.ml(-159173033) + label + av.ml(-159173004) + cover.Name + av.ml(-159173000) + lExplain + av.ml(-159173117)); return false; }
             // Without an execution id no terminal event can be matched, so a cover moved locally
             // is settled at once as successful.
-            if (string.IsNullOrEmpty(lId) && instantly) { cover.Expire(false); }
+            if (string.IsNullOrEmpty(lId) && instantly) { cover.OnMoveResponse(false); }
             return true;
         }
 
@@ -686,7 +686,7 @@ namespace SOLNOTEC.Devices
         /// Applies the position locally at once and raises onUpdate only when the hub accepted the
         /// command; failures surface through onError or onException.
         /// </summary>
-        internal void commandDevice(TaHomaCover cover, double position, string label, int? duration)
+        internal void Move(TaHomaCover cover, double position, string label, int? duration)
         {
             if (onConsole != null) { onConsole(string.Format(av.ml(-159173109), av.ml(-159171055), cover.Name, position, label)); }
             try
@@ -698,7 +698,7 @@ namespace SOLNOTEC.Devices
 
         /// <summary>
         /// Skips the local position step; on success tilt is derived from position through the
-        /// cover type's getTilt. Returns false on refusal or exception.
+        /// cover's ClampValue. Returns false on refusal or exception.
         /// </summary>
         internal bool commandTilt(TaHomaCover cover, double position, string label, int duration)
         {
@@ -706,7 +706,7 @@ namespace SOLNOTEC.Devices
             try
             {
                 if (!sendCommand(cover, position, label, duration, false)) { return false; }
-                cover.tilt = TaHomaCover.getTilt(position);
+                cover.tilt = TaHomaCover.ClampValue(position);
                 onUpdate?.Invoke(cover);
                 return true;
             }

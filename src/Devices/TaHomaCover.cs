@@ -195,8 +195,8 @@ namespace SOLNOTEC.Devices
         /// <returns><c>true</c> if this is a device the driver can deal with, <c>false</c> if it can't - the device should be disregarded</returns>
         internal bool Update(JObject definition)
         {
-            string state = (string) definition[@"available"] ?? string.Empty;
-            onConsole?.Invoke($"Cover {DeviceURL} updating from definition (available={state})");
+            string label = (string) definition[@"label"] ?? string.Empty;
+            onConsole?.Invoke($"Cover {DeviceURL} updating from definition (label={label})");
 
             // The nested definition object holds uiClass, widget, the command list and the state
             // list. When it is absent, uiClass and widgetName fall back to the outer object and
@@ -231,7 +231,7 @@ namespace SOLNOTEC.Devices
             isAwning = isAwn;
             // Model takes the cleaned-up name, or the raw UI class when the class is not
             // recognised.
-            Model = type ?? UiClass;
+            Model = coverType = type ?? UiClass;
 
             JArray states = definitionDefinition?[@"states"] as JArray;
             // A definition with no states means the device never reports its position, so it gets
@@ -257,7 +257,7 @@ namespace SOLNOTEC.Devices
                 isInitialized = true;
             }
 
-            UpdateModelFromLabel(state);
+            UpdateModelFromLabel(label);
 
             // The device is kept only if its UI class is recognised and it has at least one of the
             // commands that setOpen or setClose can fall back on.
@@ -769,7 +769,7 @@ namespace SOLNOTEC.Devices
 
             // Tilt uses the same inverted scale as position: value 1 sends orientation 0, which
             // Update(JArray) turns back into tilt 1.
-            driver.Move(this, value, @"setOrientation", 100 - ValueToTaHomaLevel(value));
+            driver.commandTilt(this, value, @"setOrientation", 100 - ValueToTaHomaLevel(value));
         }
 
         #endregion
