@@ -20,16 +20,22 @@ public class LicenseTests
         Directory.CreateDirectory(@"\user\debug");
         File.Delete(flag);
         bool? changed = null;
+        string logged = null;
         using (var debug = new SOLNOTECDebugSwitch(assembly, "Test", false) { onChanged = (x) => changed = x })
         {
+            debug.Logger.displayMessage = (x) => logged = x;
             debug.Start();
             Assert.False(debug.isOn);
             File.WriteAllText(flag, string.Empty);
             Assert.True(waitFor(() => changed == true));
             Assert.True(debug.isOn);
+            debug.Log("on");
+            Assert.Equal("on", logged);
             File.Delete(flag);
             Assert.True(waitFor(() => changed == false));
             Assert.False(debug.isOn);
+            debug.Log("off");
+            Assert.Equal("on", logged);
         }
     }
 

@@ -196,11 +196,15 @@ namespace SOLNOTEC.License
                 CrestronConsole.PrintLine(identityString + " " + driverVersion + " debug " + (_newIsOn ? "on" : "off"));
 
                 isOn_ = _newIsOn;
-                // Only switching on acts on the logger; switching off updates the flag and
-                // notifies onChanged.
+                // Switching on starts the logger and switching off stops it, so Log prints only
+                // while debug is on.
                 if ( isOn)
                 {
                     enable();
+                }
+                else
+                {
+                    Logger.Stop();
                 }
             }
 
