@@ -344,18 +344,23 @@ namespace SOLNOTEC.Devices
                         lId = lHttp.Succeeded ? (string)JObject.Parse(lRaw)[av.ml(-159173638)] : null;
                     }
                     if (string.IsNullOrEmpty(lId)) { onError?.Invoke(av.ml(-159173747)); return null; }
+                    bool lStale;
                     lock (iInHttp)
                     {
                         // UnLink, resetOnline or a new Link ran during the requests. The id is
                         // released on the client that obtained it and not installed, so the newer
-                        // session stays untouched.
-                        if (iIsDisposed || lSnapshot != iSession || !ReferenceEquals(lHttp, iHttp)) { if (onConsole != null) { onConsole(av.ml(-159173703)); } resignOnline(lHttp, lId); return null; }
-                        iId = lId;
-                        iIsReady = isOnline = true;
-                        // A successful sync cancels any pending retry timer.
-                        if (iWake != null) { iWake.Dispose(); }
-                        iWake = null;
+                        // session stays untouched; the release waits until iInHttp is let go.
+                        lStale = iIsDisposed || lSnapshot != iSession || !ReferenceEquals(lHttp, iHttp);
+                        if (!lStale)
+                        {
+                            iId = lId;
+                            iIsReady = isOnline = true;
+                            // A successful sync cancels any pending retry timer.
+                            if (iWake != null) { iWake.Dispose(); }
+                            iWake = null;
+                        }
                     }
+                    if (lStale) { if (onConsole != null) { onConsole(av.ml(-159173703)); } resignOnline(lHttp, lId); return null; }
                     primeEvents(lSnapshot);
                     // Device errors are reported but don't undo the session, which is already
                     // online and polling.
