@@ -62,7 +62,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// True when the last sync got no answer at all; Link then raises onInvalidIP.
         /// </summary>
-        private volatile bool iIsBlocked = false;
+        private volatile bool iIsUnanswered = false;
         /// <summary>
         /// Whether the begin/add/end announcement has been made since the last Link; Link clears it
         /// so the first successful merge always announces.
@@ -73,7 +73,7 @@ namespace SOLNOTEC.Devices
         /// Set when the hub refuses the token; Synchronize then answers false and no retry is
         /// scheduled until the next Link.
         /// </summary>
-        private volatile bool iIsSilent = false;
+        private volatile bool iIsRefused = false;
 
         /// <summary>
         /// Held for the whole of Synchronize so that Link and the retry timer never synchronize at
@@ -192,7 +192,7 @@ namespace SOLNOTEC.Devices
                 if (lHttp != null && lId != null)
                 {
                     lHttp.TimeOut = 3;
-                    lock (iInBusy) { lHttp.postString((av.ml(-159171037) + lId + av.ml(-159171023)), string.Empty, null, av.ml(-159174205)); }
+                    lock (iInBusy) { lHttp.postString(av.ml(-159171037) + lId + av.ml(-159171023), string.Empty, null, av.ml(-159174205)); }
                 }
                 lHttp?.Dispose();
                 isLinked = false;
@@ -223,7 +223,7 @@ namespace SOLNOTEC.Devices
         private SOLNOTECHttp setHttp(string host, int port, string token, int seconds)
         {
             var lHttp = new SOLNOTECHttp(false, true) { onConsole = onConsole, onException = onException };
-            lHttp.Link((string.Format(av.ml(-159174250), host, (port <= 0) ? cPort : port, av.ml(-159174232))), seconds, av.ml(-159174205));
+            lHttp.Link(string.Format(av.ml(-159174250), host, (port <= 0) ? cPort : port, av.ml(-159174232)), seconds, av.ml(-159174205));
             lHttp.AddBearerAuthentication(token ?? string.Empty);
             return lHttp;
         }
@@ -267,7 +267,7 @@ namespace SOLNOTEC.Devices
                 iPort = (port <= 0) ? cPort : port;
                 iToken = (token ?? string.Empty).Trim();
                 Address = iHost;
-                iIsSilent = iFirst = false;
+                iIsRefused = iFirst = false;
                 // Pending executions belong to the old session and would never receive their
                 // terminal events.
                 lock (iPend) { iPend.Clear(); }
@@ -283,7 +283,7 @@ namespace SOLNOTEC.Devices
                 var lState = Synchronize();
                 if (!lState.HasValue)
                 {
-                    if (iIsBlocked) { onInvalidIP?.Invoke(); }
+                    if (iIsUnanswered) { onInvalidIP?.Invoke(); }
                     scheduleRetry();
                 }
                 return lState ?? false;
@@ -310,29 +310,29 @@ namespace SOLNOTEC.Devices
                     lock (iInHttp)
                     {
                         if (iIsDisposed || iHttp == null) { return null; }
-                        if (iIsSilent) { return false; }
+                        if (iIsRefused) { return false; }
                         if (iIsReady) { return true; }
                         // The snapshot ties the id obtained below to this session.
                         lSnapshot = iSession;
                         lHttp = iHttp;
                     }
                     string lLine;
-                    bool lLogged;
+                    bool lSucceeded;
                     HttpOutcome lOutcome;
                     int lStatus;
-                    string lNo;
+                    string lReason;
                     lock (iInBusy)
                     {
                         lLine = lHttp.getString(av.ml(-159174512), 1);
-                        lLogged = lHttp.Succeeded;
+                        lSucceeded = lHttp.Succeeded;
                         lOutcome = lHttp.Outcome;
                         lStatus = lHttp.Status;
-                        lNo = lHttp.NoAnswerReason;
+                        lReason = lHttp.NoAnswerReason;
                     }
-                    iIsBlocked = lOutcome == HttpOutcome.NoAnswer;
-                    // A refused token is final: iIsSilent blocks retries until the next Link.
-                    if (lOutcome == HttpOutcome.Refused) { iIsSilent = true; onError?.Invoke(av.ml(-159174492)); onInvalidToken?.Invoke(); return false; }
-                    if (!lLogged) { onError?.Invoke((lOutcome == HttpOutcome.NoAnswer) ? string.Format(av.ml(-159174609), iHost, iPort, lNo) : string.Format(av.ml(-159174535), lStatus)); return null; }
+                    iIsUnanswered = lOutcome == HttpOutcome.NoAnswer;
+                    // A refused token is final: iIsRefused blocks retries until the next Link.
+                    if (lOutcome == HttpOutcome.Refused) { iIsRefused = true; onError?.Invoke(av.ml(-159174492)); onInvalidToken?.Invoke(); return false; }
+                    if (!lSucceeded) { onError?.Invoke((lOutcome == HttpOutcome.NoAnswer) ? string.Format(av.ml(-159174609), iHost, iPort, lReason) : string.Format(av.ml(-159174535), lStatus)); return null; }
                     JObject lJson = JObject.Parse(lLine);
                     // Gateway details are stored before the id request, so serial and firmware are
                     // set even if the later steps fail.
@@ -360,11 +360,11 @@ namespace SOLNOTEC.Devices
                             iWake = null;
                         }
                     }
-                    if (lStale) { if (onConsole != null) { onConsole(av.ml(-159173703)); } resignOnline(lHttp, lId); return null; }
+                    if (lStale) { if (onConsole != null) { onConsole(av.ml(-159173703)); } releaseId(lHttp, lId); return null; }
                     primeEvents(lSnapshot);
                     // Device errors are reported but don't undo the session, which is already
                     // online and polling.
-                    try { setGateway(lJson[av.ml(-159173775)] as JArray); }
+                    try { mergeDevices(lJson[av.ml(-159173775)] as JArray); }
                     catch (Exception u) { if (onException != null) { onException(av.ml(-159173881), u); } }
                     return true;
                 }
@@ -376,10 +376,10 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Sends the same release request as UnLink; failures are only reported.
         /// </summary>
-        private void resignOnline(SOLNOTECHttp client, string id)
+        private void releaseId(SOLNOTECHttp client, string id)
         {
             if (onConsole != null) { onConsole(av.ml(-159173855) + id); }
-            try { lock (iInBusy) { client.postString((av.ml(-159171037) + id + av.ml(-159171023)), string.Empty, null, av.ml(-159174205)); } }
+            try { lock (iInBusy) { client.postString(av.ml(-159171037) + id + av.ml(-159171023), string.Empty, null, av.ml(-159174205)); } }
             catch (Exception e) { if (onException != null) { onException(av.ml(-159173830), e); } }
         }
 
@@ -390,7 +390,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private void setInformation(JArray gateways)
         {
-            if (onConsole != null) { onConsole(string.Format(av.ml(-159173924), av.ml(-159171055), ((gateways == null) ? 0 : gateways.Count))); }
+            if (onConsole != null) { onConsole(string.Format(av.ml(-159173924), av.ml(-159171055), gateways?.Count ?? 0)); }
             JObject lNode = gateways?.FirstOrDefault() as JObject;
             if (lNode == null) { return; }
             setGatewayID((string)lNode[av.ml(-159173898)] ?? string.Empty);
@@ -405,10 +405,10 @@ namespace SOLNOTEC.Devices
         /// Known covers missing from the list are updated only when Update(false)
         /// reports a change.
         /// </summary>
-        private void setGateway(JArray devices)
+        private void mergeDevices(JArray devices)
         {
-            if (onConsole != null) { onConsole(string.Format(av.ml(-159173975), av.ml(-159171055), ((devices == null) ? 0 : devices.Count), iFirst)); }
-            List<BaseClass.SOLNOTECBaseDevice> lNow = new List<BaseClass.SOLNOTECBaseDevice>();
+            if (onConsole != null) { onConsole(string.Format(av.ml(-159173975), av.ml(-159171055), devices?.Count ?? 0, iFirst)); }
+            List<BaseClass.SOLNOTECBaseDevice> lAdded = new List<BaseClass.SOLNOTECBaseDevice>();
             List<BaseClass.SOLNOTECBaseDevice> lChanged = new List<BaseClass.SOLNOTECBaseDevice>();
             HashSet<string> lPresent = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (devices != null)
@@ -440,14 +440,14 @@ namespace SOLNOTEC.Devices
                     lDevice.Update(lNode[av.ml(-159173177)] as JArray, lOn);
                     lPresent.Add(lURL);
                     lock (iCovers) { iCovers[lURL] = lDevice; }
-                    (lFresh ? lNow : lChanged).Add(lDevice);
+                    (lFresh ? lAdded : lChanged).Add(lDevice);
                 }
             }
             foreach (TaHomaCover x in Covers) { if (!lPresent.Contains(x.DeviceURL) && x.Update(false)) { lChanged.Add(x); } }
             // The group fires on the first merge after Link even with no new covers, and later
             // only when covers were added. Example: a first merge with three covers gives onBegin,
             // three onAdd and onEnd; a later merge with no new cover gives only onUpdate calls.
-            if (!iFirst || lNow.Count > 0) { iFirst = true; onBegin?.Invoke(); foreach (BaseClass.SOLNOTECBaseDevice x in lNow) { onAdd?.Invoke(x); } onEnd?.Invoke(); }
+            if (!iFirst || lAdded.Count > 0) { iFirst = true; onBegin?.Invoke(); foreach (BaseClass.SOLNOTECBaseDevice x in lAdded) { onAdd?.Invoke(x); } onEnd?.Invoke(); }
             foreach (BaseClass.SOLNOTECBaseDevice x in lChanged) { onUpdate?.Invoke(x); }
         }
 
@@ -470,14 +470,14 @@ namespace SOLNOTEC.Devices
                 iEvents = null;
             }
             onError?.Invoke(why);
-            List<TaHomaCover> lTimed;
+            List<TaHomaCover> lExpired;
             // Distinct because one cover may have several pending executions; each affected cover
             // is expired as failed once.
-            lock (iPend) { lTimed = iPend.Values.Distinct().ToList(); iPend.Clear(); }
-            foreach (TaHomaCover x in lTimed) { x.OnMoveResponse(true); }
+            lock (iPend) { lExpired = iPend.Values.Distinct().ToList(); iPend.Clear(); }
+            foreach (TaHomaCover x in lExpired) { x.OnMoveResponse(true); }
             // Covers whose expiry changed them are updated even when Update(false)
             // reports nothing.
-            foreach (TaHomaCover x in Covers) { if (x.Update(false) || lTimed.Contains(x)) { onUpdate?.Invoke(x); } }
+            foreach (TaHomaCover x in Covers) { if (x.Update(false) || lExpired.Contains(x)) { onUpdate?.Invoke(x); } }
             scheduleRetry();
         }
 
@@ -490,7 +490,7 @@ namespace SOLNOTEC.Devices
             if (onConsole != null) { onConsole(av.ml(-159173150)); }
             lock (iInHttp)
             {
-                if (iIsDisposed || iIsSilent || iHttp == null) { return; }
+                if (iIsDisposed || iIsRefused || iHttp == null) { return; }
                 if (iWake != null) { iWake.Dispose(); }
                 iWake = new SOLNOTECTimer(wake, cRetrySeconds, false, false);
             }
@@ -532,25 +532,25 @@ namespace SOLNOTEC.Devices
             try
             {
                 string lLine;
-                bool lLogged;
+                bool lSucceeded;
                 bool lAnswered;
                 int lStatus;
-                string lNo;
+                string lReason;
                 lock (iInBusy)
                 {
-                    lLine = lHttp.postString((av.ml(-159171037) + lId + av.ml(-159173199)), string.Empty, null, av.ml(-159174205));
-                    lLogged = lHttp.Succeeded;
+                    lLine = lHttp.postString(av.ml(-159171037) + lId + av.ml(-159173199), string.Empty, null, av.ml(-159174205));
+                    lSucceeded = lHttp.Succeeded;
                     lAnswered = lHttp.Answered;
                     lStatus = lHttp.Status;
-                    lNo = lHttp.NoAnswerReason;
+                    lReason = lHttp.NoAnswerReason;
                 }
-                if (!lAnswered) { resetOnline(snapshot, string.Format(av.ml(-159173308), iHost, iPort, lNo)); return; }
-                if (!lLogged) { resetOnline(snapshot, string.Format(av.ml(-159173263), lStatus)); return; }
+                if (!lAnswered) { resetOnline(snapshot, string.Format(av.ml(-159173308), iHost, iPort, lReason)); return; }
+                if (!lSucceeded) { resetOnline(snapshot, string.Format(av.ml(-159173263), lStatus)); return; }
                 JArray lEvents = string.IsNullOrWhiteSpace(lLine) ? null : JToken.Parse(lLine) as JArray;
                 bool lBehind = false;
                 // Every event is applied before a single realign, however many events asked for
                 // one.
-                if (lEvents != null) { foreach (JToken token in lEvents) { if (effect(token as JObject)) { lBehind = true; } } }
+                if (lEvents != null) { foreach (JToken token in lEvents) { if (applyEvent(token as JObject)) { lBehind = true; } } }
                 if (lBehind) { realign(snapshot); }
             }
             catch (Exception e) { if (onException != null) { onException(av.ml(-159173327), e); } }
@@ -562,7 +562,7 @@ namespace SOLNOTEC.Devices
         /// events update the cover, two kinds go to Update(bool), and execution-state events
         /// settle a pending command; unknown kinds and errors return false.
         /// </summary>
-        private bool effect(JObject evt)
+        private bool applyEvent(JObject evt)
         {
             if (evt == null) { return false; }
             string lKind = (string)evt[av.ml(-159173431)] ?? string.Empty;
@@ -577,13 +577,13 @@ namespace SOLNOTEC.Devices
                 if (lKind == av.ml(-159173389))
                 {
                     TaHomaCover lCover = findCover(lURL);
-                    if (lCover != null) { if (lCover.Update((evt[av.ml(-159173571)] as JArray), null)) { onUpdate?.Invoke(lCover); } }
+                    if (lCover != null) { if (lCover.Update(evt[av.ml(-159173571)] as JArray, null)) { onUpdate?.Invoke(lCover); } }
                     return false;
                 }
                 if (lKind == av.ml(-159173487) || lKind == av.ml(-159173462))
                 {
-                    TaHomaCover lArea = findCover(lURL);
-                    if (lArea != null && lArea.Update(lKind == av.ml(-159173487))) { onUpdate?.Invoke(lArea); }
+                    TaHomaCover lCover = findCover(lURL);
+                    if (lCover != null && lCover.Update(lKind == av.ml(-159173487))) { onUpdate?.Invoke(lCover); }
                     return false;
                 }
                 if (lKind == av.ml(-159173559))
@@ -593,13 +593,13 @@ namespace SOLNOTEC.Devices
                     // ignored.
                     if (!(lState == av.ml(-159172641) || lState == av.ml(-159172625))) { return false; }
                     string lExec = (string)evt[av.ml(-159172622)] ?? string.Empty;
-                    TaHomaCover lLive;
+                    TaHomaCover lCover;
                     // Ids from other clients or earlier sessions aren't in iPend and are ignored;
                     // removing the id under the lock means a duplicate terminal event is handled
                     // only once.
-                    lock (iPend) { if (!iPend.TryGetValue(lExec, out lLive)) { return false; } iPend.Remove(lExec); }
-                    if (lState == av.ml(-159172625)) { onError?.Invoke(av.ml(-159172735) + lLive.Name + av.ml(-159172704) + ((string)evt[av.ml(-159172693)] ?? av.ml(-159172795))); }
-                    if (lLive.OnMoveResponse(lState == av.ml(-159172625))) { onUpdate?.Invoke(lLive); }
+                    lock (iPend) { if (!iPend.TryGetValue(lExec, out lCover)) { return false; } iPend.Remove(lExec); }
+                    if (lState == av.ml(-159172625)) { onError?.Invoke(av.ml(-159172735) + lCover.Name + av.ml(-159172704) + ((string)evt[av.ml(-159172693)] ?? av.ml(-159172795))); }
+                    if (lCover.OnMoveResponse(lState == av.ml(-159172625))) { onUpdate?.Invoke(lCover); }
                     return false;
                 }
             }
@@ -619,7 +619,7 @@ namespace SOLNOTEC.Devices
             lock (iInHttp) { if (snapshot != iSession) { return; } lHttp = iHttp; }
             if (lHttp == null) { return; }
             lock (iInBusy) { lRaw = lHttp.getString(av.ml(-159174512), 1); if (!lHttp.Succeeded) { return; } }
-            setGateway((JToken.Parse(lRaw) as JObject)?[av.ml(-159173775)] as JArray);
+            mergeDevices((JToken.Parse(lRaw) as JObject)?[av.ml(-159173775)] as JArray);
         }
 
         private TaHomaCover findCover(string url)
@@ -664,23 +664,23 @@ namespace SOLNOTEC.Devices
                 }
             };
             string lId = null;
-            bool logged;
+            bool succeeded;
             string lExplain;
             lock (iInBusy)
             {
                 // The execution id is registered before iInBusy is released, so no poll can send
                 // its request, and so receive this execution's events, before the id is in iPend.
                 string lLine = lHttp.postString(av.ml(-159173052), lValue.ToString(Formatting.None), null, av.ml(-159174205));
-                logged = lHttp.Succeeded;
+                succeeded = lHttp.Succeeded;
                 lExplain = lHttp.Answered ? string.Format(av.ml(-159172419), lHttp.Status) : lHttp.NoAnswerReason;
-                if (logged) // marry the execution so that a terminal-only event is recognized
+                if (succeeded) // marry the execution so that a terminal-only event is recognized
                 {
                     lId = string.IsNullOrWhiteSpace(lLine) ? null : (string)((JToken.Parse(lLine) as JObject)?[av.ml(-159172622)]);
                     if (!string.IsNullOrEmpty(lId)) { lock (iPend) { iPend[lId] = cover; } } // play it safe: Don't worry for overwriting
                     if (instantly) { cover.OnMoveCommand(position); } // don't wait the next fetch
                 }
             }
-            if (!logged) { onError?.Invoke(av.ml(-159173033) + label + av.ml(-159173004) + cover.Name + av.ml(-159173000) + lExplain + av.ml(-159173117)); return false; }
+            if (!succeeded) { onError?.Invoke(av.ml(-159173033) + label + av.ml(-159173004) + cover.Name + av.ml(-159173000) + lExplain + av.ml(-159173117)); return false; }
             // Without an execution id no terminal event can be matched, so a cover moved locally
             // is settled at once as successful.
             if (string.IsNullOrEmpty(lId) && instantly) { cover.OnMoveResponse(false); }
