@@ -201,16 +201,16 @@ namespace SOLNOTEC.Devices
             // The nested definition object holds uiClass, widget, the command list and the state
             // list. When it is absent, uiClass and widgetName fall back to the outer object and
             // both lists count as missing.
-            JObject definitionDefinition = definition[@"definition"] as JObject;
+            JObject innerDefinition = definition[@"definition"] as JObject;
 
-            this.UiClass = (string) definitionDefinition?[@"uiClass"] ?? (string) definition[@"uiClass"] ?? string.Empty;
-            this.Widget = (string) definitionDefinition?[@"widget"] ?? (string) definition[@"widgetName"] ?? string.Empty;
+            this.UiClass = (string) innerDefinition?[@"uiClass"] ?? (string) definition[@"uiClass"] ?? string.Empty;
+            this.Widget = (string) innerDefinition?[@"widget"] ?? (string) definition[@"widgetName"] ?? string.Empty;
             this.Controllable = (string) definition[@"controllableName"] ?? string.Empty;
 
             // Blank or missing command names are skipped, and names that differ only in case
             // collapse into one entry.
             HashSet<string> newSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            JArray cmdDefs = definitionDefinition?[@"commandDefs"] as JArray;
+            JArray cmdDefs = innerDefinition?[@"commandDefs"] as JArray;
             if (cmdDefs != null)
             {
                 foreach (JObject cmdDef in cmdDefs.OfType<JObject>())
@@ -233,7 +233,7 @@ namespace SOLNOTEC.Devices
             // recognised.
             Model = coverType = type ?? UiClass;
 
-            JArray states = definitionDefinition?[@"states"] as JArray;
+            JArray states = innerDefinition?[@"states"] as JArray;
             // A definition with no states means the device never reports its position, so it gets
             // no position or tilt control whatever commands it lists.
             isStateless = states == null || states.Count <= 0;
@@ -350,7 +350,7 @@ namespace SOLNOTEC.Devices
                             break;
                         }
 
-                        deviceLevel = CommandToValue(stValue);
+                        deviceLevel = StateToValue(stValue);
                         break;
 
                     case @"completeClosureStatus":
@@ -361,13 +361,13 @@ namespace SOLNOTEC.Devices
                             break;
                         }
 
-                        deviceLevel = CommandToValue(stValue);
+                        deviceLevel = StateToValue(stValue);
                         break;
 
                     case @"closureOrientation":
                         // Orientation uses the same 0..100 scale, and -1 from an unparsable value
                         // is ignored.
-                        double closureOrientation = CommandToValue(stValue);
+                        double closureOrientation = StateToValue(stValue);
                         if (hasTilt && closureOrientation >= 0)
                         {
                             // Inverted onto 0..1 like position: orientation 25 gives tilt 0.75,
@@ -404,8 +404,8 @@ namespace SOLNOTEC.Devices
                         // completeclosed maps to fully closed (100), open to fully open (0), and
                         // unknown or undetermined to the midpoint 50; any other value leaves the
                         // level as it was.
-                        string cmd = ((string)stValue ?? string.Empty).ToLowerInvariant();
-                        switch (cmd)
+                        string stateText = ((string)stValue ?? string.Empty).ToLowerInvariant();
+                        switch (stateText)
                         {
                             case "completeclosed":
                                 deviceLevel = 100.0;
@@ -460,15 +460,15 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"{Name}: _observeMovement({orig},{detected}), obv={movementObserved}, lpos={lastPosition}");
 
-            // stale means the pending target has been reached, that is, the current position lies
+            // The pending target counts as reached when the current position lies
             // within tolerance of lastPosition.
-            bool stale = lastPosition >= 0 && Math.Abs(lastPosition - position) < PositionTolerance;
+            bool targetReached = lastPosition >= 0 && Math.Abs(lastPosition - position) < PositionTolerance;
 
             // While a target is pending and not yet reached, the state points from the position
             // towards the target: target 0.8 at position 0.5 gives Opening, target 0.2 gives
             // Closing. This applies when the device reports moving, or when it sent no stopState
             // in this update.
-            if (lastPosition >= 0 && !stale) // last position is fresh
+            if (lastPosition >= 0 && !targetReached) // last position is fresh
             {
                 if (movementObserved || !detected) // ... and something happened
                 {
@@ -496,7 +496,7 @@ namespace SOLNOTEC.Devices
             // target is reached, the target is dropped and the state settles by position: at or
             // below 0.005 Closed, at or above 0.995 Open, anything between Stopped. For example,
             // target 0.8 reached at 0.8 gives Stopped. An uninitialised device keeps its state.
-            if (isInitialized && (!movementObserved || stale)) // clear any remaining state 
+            if (isInitialized && (!movementObserved || targetReached)) // clear any remaining state 
             {
                 lastPosition = -1;
                 state = position <= PositionTolerance
@@ -523,7 +523,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         /// <param name="tok">The value (JSON token) to parse</param>
         /// <returns>the TaHoma device state value</returns>
-        private static double CommandToValue(JToken tok)
+        private static double StateToValue(JToken tok)
         {
             // Numeric tokens convert directly. Anything else is parsed as text with the invariant
             // culture, so "42.5" reads as 42.5 whatever the processor locale.
