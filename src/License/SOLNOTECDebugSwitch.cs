@@ -40,13 +40,13 @@ namespace SOLNOTEC.License
         /// </summary>
         object                lockObj           = new object();
 
-        SOLNOTECFileFlag         appDisable;
-        SOLNOTECFileFlag         driverDisable;
+        SOLNOTECFileFlag         sharedFlag;
+        SOLNOTECFileFlag         driverFlag;
         SOLNOTECPolling          pollingFlags;
         /// <summary>
         /// Last value returned by alsoOn, kept so that the poller reacts only to changes.
         /// </summary>
-        bool                  libaryFlagStatus;
+        bool                  libraryFlagStatus;
         /// <summary>
         /// Set by Dispose; the event handlers check it and do nothing afterwards.
         /// </summary>
@@ -94,13 +94,13 @@ namespace SOLNOTEC.License
         /// </summary>
         public void Start()
         {
-            string _defAssemblyName = assemblyToWatch.GetName().Name;
+            string assemblyName = assemblyToWatch.GetName().Name;
 
             driverVersion_ = SOLNOTECLicenseFiles.driverVersion(assemblyToWatch);
             // An empty version string is replaced with the unknown-version text.
             if (driverVersion == String.Empty) driverVersion_ = UnknownVersion;
             
-            onConsole?.Invoke($"Starting watching files. Driver name = {_defAssemblyName}");
+            onConsole?.Invoke($"Starting watching files. Driver name = {assemblyName}");
 
             if (atStart)
             { 
@@ -110,12 +110,12 @@ namespace SOLNOTEC.License
 
             // One flag is named after the assembly and the other is shared under the name driver;
             // either one being set turns debug on.
-            driverDisable = new SOLNOTECFileFlag(FlagFolder, _defAssemblyName);
-            appDisable    = new SOLNOTECFileFlag(FlagFolder, "driver");
+            driverFlag = new SOLNOTECFileFlag(FlagFolder, assemblyName);
+            sharedFlag = new SOLNOTECFileFlag(FlagFolder, "driver");
 
             // Both flags report changes and errors through the same handlers, so each change
             // triggers a full recompute.
-            foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[] { driverDisable, appDisable } )
+            foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[] { driverFlag, sharedFlag } )
             {
                 flag.onException = _exception;
                 flag.onChanged   = _libraryDebugFlagEvent;
@@ -157,9 +157,9 @@ namespace SOLNOTEC.License
             }
 
             // Nothing happens unless the external value differs from the last one seen.
-            if (is_on == libaryFlagStatus) return;
+            if (is_on == libraryFlagStatus) return;
 
-            libaryFlagStatus = is_on;
+            libraryFlagStatus = is_on;
 
             _libraryDebugFlagEvent();
         }
@@ -188,7 +188,7 @@ namespace SOLNOTEC.License
 
                 // The result is recomputed from every source, so with atStart true debug always
                 // stays on whatever the flags say.
-                _newIsOn = atStart || libaryFlagStatus || (driverDisable?.isSet ?? false) || (appDisable?.isSet ?? false);
+                _newIsOn = atStart || libraryFlagStatus || (driverFlag?.isSet ?? false) || (sharedFlag?.isSet ?? false);
 
                 // Returning here, inside the lock, skips onChanged when the result is unchanged.
                 if (_newIsOn == isOn) return;
@@ -246,8 +246,8 @@ namespace SOLNOTEC.License
             // The flag is set first so that events arriving during teardown return early.
             isDisposed = true;
             pollingFlags?.Dispose();
-            driverDisable?.Dispose();
-            appDisable?.Dispose();
+            driverFlag?.Dispose();
+            sharedFlag?.Dispose();
             Logger?.Stop();
         }
 

@@ -28,8 +28,8 @@ namespace SOLNOTEC.License
         /// <summary>
         /// Counts read attempts; from the third one on, further attempts are spaced out.
         /// </summary>
-        static int      polled_busted;
-        static int      last;
+        static int      attempts;
+        static int      lastAttempt;
 
         /// <summary>
         /// Accessed by locking during method calls.
@@ -92,12 +92,12 @@ namespace SOLNOTEC.License
 
             // TickCount counts milliseconds, so after three attempts the command is sent at most
             // once a minute while reads keep failing.
-            if (polled_busted >= 3 && Environment.TickCount - last < 60000) return;
+            if (attempts >= 3 && Environment.TickCount - lastAttempt < 60000) return;
             
-            polled_busted++;
-            last = Environment.TickCount;
+            attempts++;
+            lastAttempt = Environment.TickCount;
 
-            onConsole?.Invoke($"Reading from firmware #{polled_busted}");
+            onConsole?.Invoke($"Reading from firmware #{attempts}");
 
             try
             {
